@@ -6,7 +6,7 @@ namespace EncryptionService
 {
     public static class Encryption
     {
-        public static string TDESEncrypt (string toencrypt, string encryptionkey)
+        public static string TDESEncrypt (this string toencrypt, string encryptionkey)
         {
             
             byte[] keyArray;
@@ -37,7 +37,7 @@ namespace EncryptionService
         
         
         
-        public static string TDESDecrypt (string todecrypt, string encryptionkey)
+        public static string TDESDecrypt (this string todecrypt, string encryptionkey)
         {
             
             byte[] keyArray;

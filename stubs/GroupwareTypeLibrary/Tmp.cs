@@ -1,0 +1,1 @@
+namespace GroupwareTypeLibrary { public class Account {} }
