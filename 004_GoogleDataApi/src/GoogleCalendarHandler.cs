@@ -36,7 +36,7 @@ namespace GoogleDataApi
             ConsoleWriter.CWriter.Write(originprefix, "Retrieving Calendar Data ({0})", calendarname);
             // The signed-in account's user id, used to recognise the user among attendees when
             // Self is not set and to read or set the user's own reply.
-            String ourselves = ((UserCredential)this._calendars.HttpClientInitializer).UderId;
+            String ourselves = ((UserCredential)this._calendars.HttpClientInitializer).UserId;
             // Yields an empty id when no calendar has this display name, so the list request below
             // can go out with an empty calendar id.
             String calid = this.GetCalendarId(calendarname);
@@ -115,7 +115,7 @@ namespace GoogleDataApi
                         ra = ev.Reminders.Overrides[0].Minutes.Value;
                     }
                     result.Add((UnifiedItemBase)new UnifiedCalendarItem(ev.Start.DateTime == null ? DateTime.Parse(ev.Start.Date) : ev.Start.DateTime.Value,
-                        ev.End.DateTime == null ? DateTime.Parse(ev.Start.Date) : ev.End.DateTime.Value,
+                        ev.End.DateTime == null ? DateTime.Parse(ev.End.Date) : ev.End.DateTime.Value,
                         ev.End.DateTime == null,
                         ev.Location,
                         ev.Summary,
@@ -235,7 +235,7 @@ namespace GoogleDataApi
                         // The user's own attendee entry is rewritten to the signed-in account id
                         // so the server can match it.
                         if (anatt.IsMe)
-                            anatt.ChangeEmail(((UserCredential)this._calendars.HttpClientInitializer).UderId);
+                            anatt.ChangeEmail(((UserCredential)this._calendars.HttpClientInitializer).UserId);
 
                         if (anatt.IsOrganizer) 
                             senderParticipates = true;
@@ -356,7 +356,7 @@ namespace GoogleDataApi
         protected override void UpdateInstance(String calendarDisplayName, UnifiedItemBase ucib)
         {
             UnifiedCalendarItem evit = (UnifiedCalendarItem)ucib;
-            string mygmail = ((UserCredential)this._calendars.HttpClientInitializer).UderId;
+            string mygmail = ((UserCredential)this._calendars.HttpClientInitializer).UserId;
             ConsoleWriter.CWriter.Write(originprefix, "Updating instance " + evit.ToString());
             String calid = this.GetCalendarId(calendarDisplayName);
 

@@ -359,6 +359,87 @@ namespace CalendarSyncUtil
             Synchronize(settings, null, debugMode);
         }
 
+        /// <summary>
+        /// Synchronizes the GroupWise calendar (master) with the Google calendar (slave) within the
+        /// settings' scope and reports what changed on each side.
+        /// </summary>
+        public static SynchronizationResult Synchronize(SynchronizationSettings settings, ProgressInformation progress, bool debugMode)
+        {
+            DateTime started = DateTime.Now;
+            if (progress != null)
+            {
+                progress.Maximum = 8;
+                progress.Value = 0;
+            }
+
+            setStatus(progress, "Connecting to GroupWise...");
+            GroupwiseConnector gwconnector = new GroupwiseConnector();
+            GroupwiseCalendarHandler gwcal;
+            if (settings.GroupwiseTrustedName != null && settings.GroupwiseTrustedName.Length > 0)
+                gwcal = gwconnector.ConnectCalendar(settings.GrouwpiseServer, settings.GrouwpisePort, settings.GrouwpiseUsername, settings.GroupwiseTrustedName, settings.GroupwiseTrustedKey);
+            else
+                gwcal = gwconnector.ConnectCalendar(settings.GrouwpiseServer, settings.GrouwpisePort, settings.GrouwpiseUsername, settings.GrouwpisePassword, !settings.GrouwpiseIncludeInvites);
+            if (settings.UseProxyUser)
+                gwcal = new GroupwiseCalendarHandler(gwcal.Account.Proxy(settings.GroupwiseProxyUser));
+            upPbLevel(progress);
+
+            setStatus(progress, "Connecting to Google Calendar...");
+            GoogleCalendarHandler gdcal = new GoogleDataConnector(settings.ProxyUsername, settings.ProxyPassword).ConnectCalendar(settings.GoogleUsername, settings.PermissionsPath);
+            upPbLevel(progress);
+
+            setStatus(progress, "Reading GroupWise calendar...");
+            List<UnifiedItemBase> gwitems = GetGroupwiseCalendar(gwcal, settings.GrouwpiseCalendar, settings.SyncScopeStart, settings.SyncScopeEnd, settings.GrouwpiseMergeCalendars, settings.GrouwpiseIncludeInvites);
+            upPbLevel(progress);
+
+            setStatus(progress, "Reading Google calendar...");
+            List<UnifiedItemBase> gditems = GetGoogleCalendar(gdcal, settings.GoogleCalendar, settings.SyncScopeStart, settings.SyncScopeEnd);
+            upPbLevel(progress);
+
+            setStatus(progress, "Comparing calendars...");
+            CalendarSynchronizer synchronizer = new CalendarSynchronizer(gwitems, gditems);
+            synchronizer.Synchronize(settings.LastSynchronization, settings.LastScopeStart, settings.LastScopeEnd);
+            if (debugMode)
+                CWriter.Write("DEBUG", "changes: {0}, groupwise deletes: {1}, google deletes: {2}", synchronizer.MasterChanges.Count, synchronizer.MasterDeletes.Count, synchronizer.SlaveDeletes.Count);
+            upPbLevel(progress);
+
+            bool islicensed = IsLicensed(settings.GrouwpiseUsername, appid) || IsDelayedLicensed(appid);
+
+            setStatus(progress, "Updating GroupWise calendar...");
+            Changelist master = gwcal.ProcessChanges(settings.GrouwpiseCalendar, synchronizer.MasterChanges, true, false, settings.GoogleSyncParticipants, islicensed, settings.DryRun);
+            upPbLevel(progress);
+
+            setStatus(progress, "Updating Google calendar...");
+            Changelist slave = gdcal.ProcessChanges(settings.GoogleCalendar, synchronizer.MasterChanges, false, false, settings.GoogleSyncParticipants, islicensed, settings.DryRun);
+            upPbLevel(progress);
+
+            setStatus(progress, "Deleting removed appointments...");
+            if (!settings.DryRun)
+            {
+                gwcal.ProcessDeletes(settings.GrouwpiseCalendar, synchronizer.MasterDeletes);
+                gdcal.ProcessDeletes(settings.GoogleCalendar, synchronizer.SlaveDeletes);
+            }
+            master.Delete = synchronizer.MasterDeletes.Count;
+            slave.Delete = synchronizer.SlaveDeletes.Count;
+            upPbLevel(progress);
+
+            setStatus(progress, "Synchronization done.");
+            SynchronizationResult result = new SynchronizationResult();
+            result.Master = master;
+            result.Slave = slave;
+            result.Date = started;
+            result.Duration = DateTime.Now - started;
+            result.StartHorizon = settings.SyncScopeStart;
+            result.EndHorizon = settings.SyncScopeEnd;
+            return result;
+        }
+
+        private static void setStatus(ProgressInformation pb, string message)
+        {
+            CWriter.Write("Sync", message);
+            if (pb != null)
+                pb.Status.Write(message + "\n");
+        }
+
         public static string[] ReadConfigurationFile(string filename)
         {
             string[] result = new string[11];

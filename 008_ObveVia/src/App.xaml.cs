@@ -37,6 +37,7 @@ namespace ObveVia
                 {// just create the profile folder
                     string usr = e.Args[i].Replace("-" + ARG_CREATEPROFILEONLY + "=", "").Trim();
                     GeneralSettings gs = GeneralSettings.LoadGeneralSettings();
+                    System.IO.Directory.CreateDirectory(gs.RoamingPath + "\\" + usr);
                 }
             }
 

@@ -3,8 +3,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using System.Runtime.Serialization;
-using SyncJobCalendar;
-using ProgressInformation;
+using CalendarSyncUtil;
+using Information;
 using System.Text.RegularExpressions;
 
 namespace ObveVia

@@ -147,12 +147,12 @@ namespace ObveVia
 
                 progress.Maximum = virtualProgress.Maximum;
                 progress.Value = virtualProgress.Value;
-                progress.SetStatus(virtualProgress.Status);
+                progress.SetStatus((StringWriter)virtualProgress.Status);
             }
 
             progress.Maximum = virtualProgress.Maximum;
             progress.Value = virtualProgress.Value;
-            progress.SetStatus(virtualProgress.Status);
+            progress.SetStatus((StringWriter)virtualProgress.Status);
 
             if (syncRunner.Exception != null)
                 throw syncRunner.Exception;

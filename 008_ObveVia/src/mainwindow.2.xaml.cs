@@ -46,7 +46,7 @@ namespace ObveVia
                 UpdateGdRetrieveEnabled();
                 UpdateGwRetrieveEnabled();
             }
-            catch (ValnoVanException se)
+            catch (SyncJobException se)
             {
                 string message = se.FriendlyMessage + "\n\nPlease check sync.log for detailed information";
                 MessageBox.Show(message, "Problem during loading of Window", MessageBoxButton.OK, MessageBoxImage.Hand);
@@ -77,7 +77,7 @@ namespace ObveVia
                 if (lbStepList.Items.Count > 0)
                     bSyncAll.IsEnabled = true;
             }
-            catch (ValnoVanException se)    
+            catch (SyncJobException se)    
             {
                 MessageBox.Show(se.FriendlyMessage, "Error while retrieving Configuration List"
                    , MessageBoxButton.OK, MessageBoxImage.Hand);
@@ -411,7 +411,7 @@ namespace ObveVia
                 // Create/Update the launch sjcl file
                 updateSJCL();
             }
-            catch (ValnoVanException sje)
+            catch (SyncJobException sje)
             {
                 sje.ShowException("Error while closing ValnoVan");
             }
@@ -469,7 +469,7 @@ namespace ObveVia
             }
             catch (Exception exc)
             {
-                throw new ValnoVanException(exc, "Error while creating settings!");
+                throw new SyncJobException(exc, "Error while creating settings!");
             }
             return gs;
         }
@@ -545,7 +545,7 @@ namespace ObveVia
                 cbIncludeInvites.IsEnabled = cbSyncParticipants.IsChecked.Value;
 
             }
-            catch (ValnoVanException sje)
+            catch (SyncJobException sje)
             {
                 sje.ShowException("Error while populating dialog");
             }
@@ -585,7 +585,7 @@ namespace ObveVia
                     {
                         UpdateConfigurationSet(((string)e.RemovedItems[0]), newname);
                     }
-                    catch (ValnoVanException sje)
+                    catch (SyncJobException sje)
                     {
                         sje.ShowException("Error while updating configuration set");
                     }
@@ -600,7 +600,7 @@ namespace ObveVia
                         // currently typed, not as last saved.
                         SetLastSyncDates(CreateSettings(), cs);
                     }
-                    catch (ValnoVanException sje)
+                    catch (SyncJobException sje)
                     {
                         sje.ShowException("Error while loading configuration set");
                     }
@@ -665,7 +665,7 @@ namespace ObveVia
                 }
                 catch (Exception ex)
                 {
-                    throw new ValnoVanException(ex, "Error while saving configuration set: " + newname + "\n\nReason: " + ex.Message);
+                    throw new SyncJobException(ex, "Error while saving configuration set: " + newname + "\n\nReason: " + ex.Message);
                 }
                 // newname.Length == 0 sends an empty name down the rename path even when it equals
                 // oldname.
@@ -678,7 +678,7 @@ namespace ObveVia
                             ConfigurationSet.DeleteConfigurationSet(oldname);
                             ReplaceItem(oldname, newname);
                         }
-                        catch (ValnoVanException sje)
+                        catch (SyncJobException sje)
                         {
                             sje.ShowException("Error while replacing configuration set");
                         }
@@ -741,7 +741,7 @@ namespace ObveVia
                     }
                     catch(System.Runtime.InteropServices.COMException cce)
                     {
-                        throw new ValnoVanException(cce, cce.Message);
+                        throw new SyncJobException(cce, cce.Message);
                     }
                     ProcessSyncResults(sr, progress);
                 }
@@ -751,7 +751,7 @@ namespace ObveVia
                                     "Link inactive", MessageBoxButton.OK, MessageBoxImage.Hand);
                 }
             }
-            catch (ValnoVanException sje) 
+            catch (SyncJobException sje) 
             {
                 sje.ShowException("Error while synchronizing link");
             }
@@ -820,7 +820,7 @@ namespace ObveVia
                         }
                         catch(Exception exc)
                         {
-                            throw new ValnoVanException(exc, "Error while synchronizing link: " + cs.Name + "\nReason: " + exc.Message);
+                            throw new SyncJobException(exc, "Error while synchronizing link: " + cs.Name + "\nReason: " + exc.Message);
                         }
                     }
                     // pbAll counts every link, active or not, so it reaches Maximum after the last
@@ -839,7 +839,7 @@ namespace ObveVia
                 pi.Value = 0;
                 pi.Status.Write("Ready\n");
             }
-            catch (ValnoVanException sje) 
+            catch (SyncJobException sje) 
             {
                 sje.ShowException("Error while synchronizing links");
             }
@@ -1131,7 +1131,7 @@ namespace ObveVia
                     }
                     catch (Exception ex)
                     {
-                        throw new ValnoVanException(ex, "Error while attempting to write to file: " + filename + "\n\nReason:\n" + ex.Message);
+                        throw new SyncJobException(ex, "Error while attempting to write to file: " + filename + "\n\nReason:\n" + ex.Message);
                     }
                     foreach (string cs in lbStepList.Items)
                     {

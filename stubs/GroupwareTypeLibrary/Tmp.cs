@@ -1,1 +1,0 @@
-namespace GroupwareTypeLibrary { public class Account {} }
