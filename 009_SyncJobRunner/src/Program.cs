@@ -172,8 +172,10 @@ namespace SyncJobRunner
 				if (isRoaming)
 				{
 					// The folder of the job file is passed as -rdp, so each child works against
-					// the same roaming folder its job list came from.
-					commandLine  = commandLine + " -rdp=" + path;
+					// the same roaming folder its job list came from. It goes with forward slashes,
+					// which the child turns back, since Mono reads a backslash in the arguments as
+					// an escape.
+					commandLine  = commandLine + " -rdp=" + path.Replace(@"\", "/");
 				}
 
 				pi.Arguments = commandLine;
@@ -204,7 +206,7 @@ namespace SyncJobRunner
 		{
 			if (line.IndexOf(macro) > -1)
 			{
-				psi.FileName = ApplicationPath() + @"\" + appExe;
+				psi.FileName = Path.Combine(ApplicationPath(), appExe);
 				line = line.Replace(macro,"");
 			}
 			return line;

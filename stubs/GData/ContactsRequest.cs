@@ -39,6 +39,15 @@ namespace Google.Contacts
     {
         private string _account;
 
+        /// <summary>
+        /// The stand-in's clock keeps whole seconds, as the programs' last sync dates do.
+        /// </summary>
+        private static DateTime Now()
+        {
+            DateTime now = DateTime.Now;
+            return now.AddTicks(-(now.Ticks % TimeSpan.TicksPerSecond));
+        }
+
         public ContactsRequest(RequestSettings settings)
         {
             _account = settings.Username;
@@ -70,7 +79,7 @@ namespace Google.Contacts
         {
             ContactStore store = ContactStore.Load(_account);
             entry.Id = "http://www.google.com/m8/feeds/contacts/" + Uri.EscapeDataString(_account) + "/base/" + Guid.NewGuid().ToString("N");
-            entry.Updated = DateTime.Now;
+            entry.Updated = Now();
             store.Contacts.Add(entry);
             store.Save();
             return entry;
@@ -80,7 +89,7 @@ namespace Google.Contacts
         {
             ContactStore store = ContactStore.Load(_account);
             int i = store.Contacts.IndexOf(store.Find(entry.Id));
-            entry.Updated = DateTime.Now;
+            entry.Updated = Now();
             store.Contacts[i] = entry;
             store.Save();
             return entry;

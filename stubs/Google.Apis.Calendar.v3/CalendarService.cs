@@ -177,7 +177,7 @@ namespace Google.Apis.Calendar.v3
                 AccountStore store = AccountStore.Load(_service.Account);
                 StoredCalendar cal = store.Calendar(_calendarId);
                 _body.Id = Guid.NewGuid().ToString("N");
-                _body.Created = DateTime.Now;
+                _body.Created = AccountStore.Now();
                 _body.Updated = _body.Created;
                 _body.Creator = new Event.CreatorData { DisplayName = _service.Account, Email = _service.Account };
                 cal.Events.Add(_body);
@@ -212,7 +212,7 @@ namespace Google.Apis.Calendar.v3
                 _body.Id = old.Id;
                 _body.Created = old.Created;
                 _body.Creator = old.Creator;
-                _body.Updated = DateTime.Now;
+                _body.Updated = AccountStore.Now();
                 cal.Events[cal.Events.FindIndex(e => e.Id == _eventId)] = _body;
                 store.Save();
                 return _body;
@@ -259,6 +259,15 @@ namespace Google.Apis.Calendar.v3
         private string _path;
 
         public List<StoredCalendar> Calendars = new List<StoredCalendar>();
+
+        /// <summary>
+        /// The stand-in's clock keeps whole seconds, as the programs' last sync dates do.
+        /// </summary>
+        internal static DateTime Now()
+        {
+            DateTime now = DateTime.Now;
+            return now.AddTicks(-(now.Ticks % TimeSpan.TicksPerSecond));
+        }
 
         [JsonExtensionData]
         public IDictionary<string, JToken> Other;

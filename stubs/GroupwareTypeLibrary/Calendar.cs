@@ -21,6 +21,15 @@ namespace GroupwareTypeLibrary
     {
         internal Account _account;
 
+        /// <summary>
+        /// The stand-in's clock keeps whole seconds, as the programs' last sync dates do.
+        /// </summary>
+        internal static DateTime Now()
+        {
+            DateTime now = DateTime.Now;
+            return now.AddTicks(-(now.Ticks % TimeSpan.TicksPerSecond));
+        }
+
         internal void Bind(Account account)
         {
             _account = account;
@@ -36,7 +45,7 @@ namespace GroupwareTypeLibrary
             appointment.Id = Guid.NewGuid().ToString();
             appointment.BoxType = boxType;
             appointment.From = _account.EMailAddress;
-            appointment.CreateDate = DateTime.Now;
+            appointment.CreateDate = Now();
             appointment.ModifiedDate = appointment.CreateDate;
             appointment._owner = this;
             Add(appointment);
@@ -67,7 +76,7 @@ namespace GroupwareTypeLibrary
 
         public void Save()
         {
-            ModifiedDate = DateTime.Now;
+            ModifiedDate = Appointments.Now();
             _owner._account.Save();
         }
 
