@@ -213,6 +213,9 @@ namespace Google.Apis.Calendar.v3
                 _body.Created = old.Created;
                 _body.Creator = old.Creator;
                 _body.Updated = AccountStore.Now();
+                // As the server does, an emptied reminder list is not kept.
+                if (_body.Reminders != null && _body.Reminders.Overrides != null && _body.Reminders.Overrides.Count == 0)
+                    _body.Reminders.Overrides = null;
                 cal.Events[cal.Events.FindIndex(e => e.Id == _eventId)] = _body;
                 store.Save();
                 return _body;

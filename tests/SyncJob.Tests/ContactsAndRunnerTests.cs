@@ -15,8 +15,10 @@ namespace SyncJob.Tests
         {
             using (Sandbox sb = new Sandbox())
             {
+                // The calendar line as ObveVia writes it on closing, with the password kept beside it.
+                CalendarSyncUtil.Program.UpdatePasswords(Path.Combine(sb.Config, CalendarSyncUtil.Program.CreateFileName("jdoe", "Calendar", "jdoe@example.com", "Work")), "secret", "", "");
                 File.WriteAllLines(Path.Combine(sb.Config, "jdoe.sjcl"), new[] {
-                    "{{sjca}} -gwu=\"jdoe\" -gwp=secret -gws=localhost -gwc=\"Calendar\" -gdu=\"jdoe@example.com\" -gdc=\"Work\"",
+                    "{{sjca}} -gwu=\"jdoe\" -gws=localhost -gwq=1677 -gwc=\"Calendar\" -gwm=True -gdu=\"jdoe@example.com\" -gdc=\"Work\" -gwi=False -gda=False -fut=180 -pst=30",
                     string.Format(Contacts, "secret") });
                 string output;
                 Assert.True(sb.Run("SyncJobRunner.exe", "-rdp=" + sb.Config + " -usr=jdoe", out output) == 0, output);
