@@ -40,6 +40,24 @@ namespace Google.Apis.Calendar.v3
         }
     }
 
+    /// <summary>
+    /// A request that does its work on the store when executed.
+    /// </summary>
+    public class Request<T>
+    {
+        private Func<T> _execute;
+
+        internal Request(Func<T> execute)
+        {
+            _execute = execute;
+        }
+
+        public T Execute()
+        {
+            return _execute();
+        }
+    }
+
     public class CalendarListResource
     {
         private CalendarService _service;
@@ -49,25 +67,12 @@ namespace Google.Apis.Calendar.v3
             _service = service;
         }
 
-        public ListRequest List()
+        public Request<Data.CalendarList> List()
         {
-            return new ListRequest(_service);
-        }
-
-        public class ListRequest
-        {
-            private CalendarService _service;
-
-            internal ListRequest(CalendarService service)
+            return new Request<Data.CalendarList>(() => new Data.CalendarList
             {
-                _service = service;
-            }
-
-            public Data.CalendarList Execute()
-            {
-                AccountStore store = AccountStore.Load(_service.Account);
-                return new Data.CalendarList { Items = store.Calendars.Select(c => new CalendarListEntry { Id = c.Id, Summary = c.Summary }).ToList() };
-            }
+                Items = AccountStore.Load(_service.Account).Calendars.Select(c => new CalendarListEntry { Id = c.Id, Summary = c.Summary }).ToList()
+            });
         }
     }
 
@@ -87,22 +92,65 @@ namespace Google.Apis.Calendar.v3
 
         public GetRequest Get(string calendarId, string eventId)
         {
-            return new GetRequest(_service, calendarId, eventId);
+            return new GetRequest(() => AccountStore.Load(_service.Account).Calendar(calendarId).Find(eventId));
         }
 
-        public InsertRequest Insert(Event body, string calendarId)
+        public Request<Event> Insert(Event body, string calendarId)
         {
-            return new InsertRequest(_service, body, calendarId);
+            return new Request<Event>(() =>
+            {
+                AccountStore store = AccountStore.Load(_service.Account);
+                StoredCalendar cal = store.Calendar(calendarId);
+                body.Id = Guid.NewGuid().ToString("N");
+                body.Created = AccountStore.Now();
+                body.Updated = body.Created;
+                body.Creator = new Event.CreatorData { DisplayName = _service.Account, Email = _service.Account };
+                cal.Events.Add(body);
+                store.Save();
+                return body;
+            });
         }
 
-        public UpdateRequest Update(Event body, string calendarId, string eventId)
+        /// <summary>
+        /// Replaces the stored event; Id, Created and Creator stay the server's.
+        /// </summary>
+        public Request<Event> Update(Event body, string calendarId, string eventId)
         {
-            return new UpdateRequest(_service, body, calendarId, eventId);
+            return new Request<Event>(() =>
+            {
+                AccountStore store = AccountStore.Load(_service.Account);
+                StoredCalendar cal = store.Calendar(calendarId);
+                Event old = cal.Find(eventId);
+                body.Id = old.Id;
+                body.Created = old.Created;
+                body.Creator = old.Creator;
+                body.Updated = AccountStore.Now();
+                // As the server does, an emptied reminder list is not kept.
+                if (body.Reminders != null && body.Reminders.Overrides != null && body.Reminders.Overrides.Count == 0)
+                    body.Reminders.Overrides = null;
+                cal.Events[cal.Events.IndexOf(old)] = body;
+                store.Save();
+                return body;
+            });
         }
 
-        public DeleteRequest Delete(string calendarId, string eventId)
+        public Request<string> Delete(string calendarId, string eventId)
         {
-            return new DeleteRequest(_service, calendarId, eventId);
+            return new Request<string>(() =>
+            {
+                AccountStore store = AccountStore.Load(_service.Account);
+                StoredCalendar cal = store.Calendar(calendarId);
+                cal.Events.Remove(cal.Find(eventId));
+                store.Save();
+                return "";
+            });
+        }
+
+        public class GetRequest : Request<Event>
+        {
+            internal GetRequest(Func<Event> execute) : base(execute)
+            {
+            }
         }
 
         public class ListRequest
@@ -137,111 +185,6 @@ namespace Google.Apis.Calendar.v3
                 if (MaxResults != null)
                     items = items.Take(MaxResults.Value);
                 return new Events { Items = items.ToList() };
-            }
-        }
-
-        public class GetRequest
-        {
-            private CalendarService _service;
-            private string _calendarId;
-            private string _eventId;
-
-            internal GetRequest(CalendarService service, string calendarId, string eventId)
-            {
-                _service = service;
-                _calendarId = calendarId;
-                _eventId = eventId;
-            }
-
-            public Event Execute()
-            {
-                return AccountStore.Load(_service.Account).Calendar(_calendarId).Find(_eventId);
-            }
-        }
-
-        public class InsertRequest
-        {
-            private CalendarService _service;
-            private Event _body;
-            private string _calendarId;
-
-            internal InsertRequest(CalendarService service, Event body, string calendarId)
-            {
-                _service = service;
-                _body = body;
-                _calendarId = calendarId;
-            }
-
-            public Event Execute()
-            {
-                AccountStore store = AccountStore.Load(_service.Account);
-                StoredCalendar cal = store.Calendar(_calendarId);
-                _body.Id = Guid.NewGuid().ToString("N");
-                _body.Created = AccountStore.Now();
-                _body.Updated = _body.Created;
-                _body.Creator = new Event.CreatorData { DisplayName = _service.Account, Email = _service.Account };
-                cal.Events.Add(_body);
-                store.Save();
-                return _body;
-            }
-        }
-
-        public class UpdateRequest
-        {
-            private CalendarService _service;
-            private Event _body;
-            private string _calendarId;
-            private string _eventId;
-
-            internal UpdateRequest(CalendarService service, Event body, string calendarId, string eventId)
-            {
-                _service = service;
-                _body = body;
-                _calendarId = calendarId;
-                _eventId = eventId;
-            }
-
-            /// <summary>
-            /// Replaces the stored event; Id, Created and Creator stay the server's.
-            /// </summary>
-            public Event Execute()
-            {
-                AccountStore store = AccountStore.Load(_service.Account);
-                StoredCalendar cal = store.Calendar(_calendarId);
-                Event old = cal.Find(_eventId);
-                _body.Id = old.Id;
-                _body.Created = old.Created;
-                _body.Creator = old.Creator;
-                _body.Updated = AccountStore.Now();
-                // As the server does, an emptied reminder list is not kept.
-                if (_body.Reminders != null && _body.Reminders.Overrides != null && _body.Reminders.Overrides.Count == 0)
-                    _body.Reminders.Overrides = null;
-                cal.Events[cal.Events.FindIndex(e => e.Id == _eventId)] = _body;
-                store.Save();
-                return _body;
-            }
-        }
-
-        public class DeleteRequest
-        {
-            private CalendarService _service;
-            private string _calendarId;
-            private string _eventId;
-
-            internal DeleteRequest(CalendarService service, string calendarId, string eventId)
-            {
-                _service = service;
-                _calendarId = calendarId;
-                _eventId = eventId;
-            }
-
-            public string Execute()
-            {
-                AccountStore store = AccountStore.Load(_service.Account);
-                StoredCalendar cal = store.Calendar(_calendarId);
-                cal.Events.Remove(cal.Find(_eventId));
-                store.Save();
-                return "";
             }
         }
     }
