@@ -64,12 +64,11 @@ namespace Information
 
         /// <summary>
         /// Copies the buffered text to Status and empties the buffer, so the same StringWriter can
-        /// be reused without the text repeating. On the virtual variant this goes to the base
-        /// writer, which is never set there.
+        /// be reused without the text repeating.
         /// </summary>
         public void SetStatus(System.IO.StringWriter sw)
         {
-            _streamwriter.Write(sw.GetStringBuilder());
+            Status.Write(sw.GetStringBuilder());
             sw.GetStringBuilder().Clear();
             sw.Flush();
         }

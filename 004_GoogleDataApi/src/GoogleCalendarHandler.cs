@@ -37,12 +37,11 @@ namespace GoogleDataApi
             // The signed-in account's user id, used to recognise the user among attendees when
             // Self is not set and to read or set the user's own reply.
             String ourselves = ((UserCredential)this._calendars.HttpClientInitializer).UserId;
-            // Yields an empty id when no calendar has this display name, so the list request below
-            // can go out with an empty calendar id.
+            // Yields an empty id when no calendar has this display name, which is reported below.
             String calid = this.GetCalendarId(calendarname);
             List<UnifiedItemBase> result = new List<UnifiedItemBase>();
             var calquery = this._calendars.Events.List(calid);
-            if (calquery == null) throw new Exception("Calendar " + calendarname + " not found.");
+            if (calquery == null || calid.Length == 0) throw new Exception("Calendar " + calendarname + " not found.");
             
             calquery.OrderBy = EventsResource.ListRequest.OrderByEnum.StartTime;
             calquery.TimeMin = from;
@@ -83,8 +82,8 @@ namespace GoogleDataApi
                             else isme = (ea.Email == ourselves);
 
                             int status = this.convertStatus(ea.ResponseStatus);
-                            // When Organizer is not set the attendee is treated as organizer.
-                            UnifiedAttendee thea = new UnifiedAttendee(ea.DisplayName, ea.Email, ea.Organizer != null ? ea.Organizer.Value : true, status, isme);
+                            // When Organizer is not set the attendee is not the organizer.
+                            UnifiedAttendee thea = new UnifiedAttendee(ea.DisplayName, ea.Email, ea.Organizer != null ? ea.Organizer.Value : false, status, isme);
                             // Drops only an organizer entry whose reply status was null, which
                             // convertStatus maps to -2; every other attendee is kept.
                             if ((!thea.IsOrganizer) ||
@@ -99,10 +98,10 @@ namespace GoogleDataApi
                     int basestat = getStatusForUser(ev, ourselves);
 
 
-                    // Progress is printed only when console input is not the null reader; the
-                    // cursor is reset so the next percentage overwrites this one, e.g. item 3 of
-                    // 12 prints "25%".
-                    if (System.Console.In != System.IO.StreamReader.Null)
+                    // Progress is printed only when console input is not the null reader and the
+                    // output goes to a console; the cursor is reset so the next percentage
+                    // overwrites this one, e.g. item 3 of 12 prints "25%".
+                    if (System.Console.In != System.IO.StreamReader.Null && !System.Console.IsOutputRedirected)
                     {
                         System.Console.Write("{0:0}%", (i / (Decimal)feed.Items.Count) * 100);
                         System.Console.CursorLeft = 0;

@@ -120,8 +120,8 @@ namespace GoogleDataApi
       homestuff.Country = "";
       foreach(var ad in addresses) {
         // Relations are matched by suffix, so "#home" matches any relation ending in that text.
-        // The first match wins.
-        if (ad.Rel.EndsWith(relation))
+        // The first match wins; an address with a custom label has no relation.
+        if (ad.Rel != null && ad.Rel.EndsWith(relation))
         {
           homestuff = ad;
           break;
@@ -135,7 +135,7 @@ namespace GoogleDataApi
       var result = "";
       foreach (var pn in pns)
       {
-        if (pn.Rel.EndsWith(relation))
+        if (pn.Rel != null && pn.Rel.EndsWith(relation))
         {
           result = pn.Value;
           break;

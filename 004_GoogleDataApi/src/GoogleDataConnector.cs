@@ -75,6 +75,7 @@ namespace GoogleDataApi
         /// </summary>
         public GoogleContactHandler ConnectContacts(String username, String password)
         {
+            setProxy();
             ConsoleWriter.CWriter.Write(originprefix, "Connecting to account: " + username);
             String aps = "SyncJobContacts";
 

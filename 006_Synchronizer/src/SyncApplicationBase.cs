@@ -178,7 +178,7 @@ namespace Synchronizer
         /// <param name="target"></param>
         protected static void GetArgument(string argument, string prefix, ref string target)
         {
-            string apre = argument.Substring(0, 5);
+            string apre = argument.Substring(0, Math.Min(5, argument.Length));
 
             if (apre.ToLower() == "-" + prefix.ToLower() + "=")
             {
@@ -195,7 +195,7 @@ namespace Synchronizer
         /// <param name="target"></param>
         protected static void GetBoolArgument(string argument, string prefix, ref bool target)
         {
-            string apre = argument.Substring(0, 5);
+            string apre = argument.Substring(0, Math.Min(5, argument.Length));
 
             if (apre.ToLower() == "-" + prefix.ToLower() + "=")
             {

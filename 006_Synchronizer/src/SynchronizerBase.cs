@@ -84,7 +84,7 @@ namespace Synchronizer
             {
                 foreach (UnifiedItemBase ucis in slave)
                 {
-                    if (ucis.Match == null && IsSpecializedMatch(ucim, ucis) == true)
+                    if (ucim.Match == null && ucis.Match == null && IsSpecializedMatch(ucim, ucis) == true)
                         RegisterMatchedButNeedsUpdate(ucim, ucis);
                 }
             }

@@ -123,7 +123,7 @@ namespace CalendarSyncUtil
                 {
                     CWriter.Write("Usernames, Groupwise server hostname and Google Calendar name are non-optional settings.");
                     ShowExplanation();
-                    return 0;
+                    return 1;
                 }
 
                 if (proxyuser.Trim().Length > 0)
@@ -174,8 +174,10 @@ namespace CalendarSyncUtil
                     {
                         if (int.Parse(psStr) > 0)
                             future_days = Int32.Parse(psStr);
-                        future_days = int.Parse(psStr);
-
+                    }
+                    catch (FormatException) { };
+                    try
+                    {
                         if (int.Parse(fuStr) > 0 && int.Parse(fuStr) < 1095)
                             past_days = Int32.Parse(fuStr);
                     }
@@ -219,7 +221,7 @@ namespace CalendarSyncUtil
                 {
                     CWriter.Write("Groupwise password is missing.");
                     ShowExplanation();
-                    return 0;
+                    return 1;
                 }
                 else
                 {
@@ -305,7 +307,7 @@ namespace CalendarSyncUtil
 
                     Synchronize(ss, debugMode);
 
-                    FileStream fs = new FileStream(filename, FileMode.OpenOrCreate);
+                    FileStream fs = new FileStream(filename, FileMode.Create);
                     fs.Position = 0;
                     System.IO.StreamWriter myFile = new System.IO.StreamWriter(fs);
                     myFile.WriteLine(string.Format("{0:s}", DateTime.Now));
@@ -482,7 +484,10 @@ namespace CalendarSyncUtil
                 {
                     throw ex;
                 }
-                fs.Close();
+                finally
+                {
+                    if (fs != null) fs.Close();
+                }
             }
 
             return result;
@@ -523,7 +528,7 @@ namespace CalendarSyncUtil
 
         public static string CreateFileName(string gwUsername, string gwCalendar, string gdUsername, string gdCalendar)
         {
-            string result = "calendar_" + gwUsername + "_" + gwCalendar.Replace(" ", "_").Replace(":", "").Replace("\\", "").Replace("//", "") + "_" + gdUsername + "_" + gdCalendar.Replace(" ", "_").Replace(":", "").Replace("\\", "").Replace("//", "") + ".dat";
+            string result = "calendar_" + gwUsername + "_" + gwCalendar.Replace(" ", "_").Replace(":", "").Replace("\\", "").Replace("/", "") + "_" + gdUsername + "_" + gdCalendar.Replace(" ", "_").Replace(":", "").Replace("\\", "").Replace("/", "") + ".dat";
             return result;
         }
 

@@ -38,6 +38,7 @@ namespace ObveVia
                     string usr = e.Args[i].Replace("-" + ARG_CREATEPROFILEONLY + "=", "").Trim();
                     GeneralSettings gs = GeneralSettings.LoadGeneralSettings();
                     System.IO.Directory.CreateDirectory(gs.RoamingPath + "\\" + usr);
+                    bExit = true;
                 }
             }
 

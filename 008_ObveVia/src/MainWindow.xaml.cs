@@ -174,7 +174,7 @@ namespace ObveVia
             CalendarSyncUtil.Program.GetKey();
             var lines = CalendarSyncUtil.Program.ReadConfigurationFile(filename);
 
-            var outFile = new FileStream(filename, FileMode.OpenOrCreate);
+            var outFile = new FileStream(filename, FileMode.Create);
             outFile.Position = 0;
             var writer = new StreamWriter(outFile);
             writer.WriteLine(String.Format("{0:s}", lastsync));

@@ -24,7 +24,7 @@ namespace ObveVia
 
         public static void Serialize(string filename, object instance)
         {
-            FileStream fs = new FileStream(filename, FileMode.OpenOrCreate, FileAccess.Write);
+            FileStream fs = new FileStream(filename, FileMode.Create, FileAccess.Write);
             BinaryFormatter sfFormatter = new BinaryFormatter();
             sfFormatter.Serialize(fs, instance);
             fs.Close();

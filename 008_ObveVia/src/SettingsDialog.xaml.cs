@@ -60,7 +60,7 @@ namespace ObveVia
                     theTask = ts.AddTask(TASK_NAME,
                         new TimeTrigger(),
                         new ExecAction(APP_EXE_NAME, (this._generalSettings.RoamingEnabled ?
-                            "-rdp=" + this._generalSettings.RoamingPath : "") +
+                            "-rdp=\"" + this._generalSettings.RoamingPath + "\"" : "") +
                             " -usr=" + this._generalSettings.GwUsername, ObveVia.MainWindow.ApplicationPath()),
                         null,
                         null,
@@ -153,8 +153,10 @@ namespace ObveVia
             _generalSettings.RoamingPath = rpath;
             _generalSettings.ProxyUsername = tbProxyUsername.Text.Trim();
             _generalSettings.ProxyPassword = pbProxyPass.Password.Trim();
-            _generalSettings.PastDays = int.Parse(tbPast.Text);
-            _generalSettings.FutureDays = int.Parse(tbFuture.Text);
+            // Text that is not a number leaves the days as they were.
+            int days;
+            if (int.TryParse(tbPast.Text, out days)) _generalSettings.PastDays = days;
+            if (int.TryParse(tbFuture.Text, out days)) _generalSettings.FutureDays = days;
 
             if (bOpenSchedule.IsEnabled)
             {
@@ -173,7 +175,7 @@ namespace ObveVia
                 TaskDefinition td = theTask.Definition;
                 td.Actions[0] = new ExecAction(APP_EXE_NAME,
                         (gs.RoamingEnabled ?
-                        "-rdp=" + gs.RoamingPath : "") +
+                        "-rdp=\"" + gs.RoamingPath + "\"" : "") +
                         " -usr=" + gs.GwUsername, MainWindow.ApplicationPath());
                 ReRegisterTask(ts, theTask);
             }

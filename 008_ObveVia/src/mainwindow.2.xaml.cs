@@ -128,7 +128,7 @@ namespace ObveVia
                 {
                     GroupwiseConnector GWC = new GroupwiseConnector();
                     GroupWiseApi.GroupwiseCalendarHandler gch = GWC.ConnectCalendar(
-                            tbGwServer.Text.Trim(),
+                            gwAutoDetect ? "" : tbGwServer.Text.Trim(),
                             int.Parse(tbGwPort.Text.Trim()),
                             tbGwLogin.Text.Trim(),
                             pbGwPassword.Password,
@@ -146,7 +146,7 @@ namespace ObveVia
                 {
                     MessageBox.Show("Error while logging in:\n" + ce.Message, "Groupwise Login", MessageBoxButton.OK, MessageBoxImage.Exclamation);
                 }
-                catch (FormatException)
+                catch (Exception pe) when (pe is FormatException || pe is OverflowException)
                 {
                     MessageBox.Show("Invalid port number specified!\n", "Groupwise Login", MessageBoxButton.OK, MessageBoxImage.Exclamation);
                     tbGwPort.SelectAll();
@@ -656,22 +656,22 @@ namespace ObveVia
             bool retValue = true;
             if (ConfigurationSet.Exists(oldname))
             {
+                // A new name must be unique and not empty; the set is saved only under such a name.
+                bool nameValid = newname.Length > 0 && (newname == oldname || !lbStepList.Items.Contains(newname));
                 try
                 {
-                    // The save happens before the uniqueness check below, so a clashing name has
-                    // already been written when the check fails.
-                    GetConfiguration(newname).Save();
+                    if (nameValid)
+                        GetConfiguration(newname).Save();
                     updateSJCL();
                 }
                 catch (Exception ex)
                 {
                     throw new SyncJobException(ex, "Error while saving configuration set: " + newname + "\n\nReason: " + ex.Message);
                 }
-                // newname.Length == 0 sends an empty name down the rename path even when it equals
-                // oldname.
+                // newname.Length == 0 sends an empty name down the rename path, where it is refused.
                 if (newname != oldname || newname.Length == 0)
                 {
-                    if (!lbStepList.Items.Contains(newname))
+                    if (nameValid)
                     {
                         try
                         {
@@ -753,6 +753,7 @@ namespace ObveVia
             }
             catch (SyncJobException sje) 
             {
+                Cursor = System.Windows.Input.Cursors.Arrow;
                 sje.ShowException("Error while synchronizing link");
             }
             ScreenIsEditable(true);

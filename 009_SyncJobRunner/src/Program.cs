@@ -77,8 +77,8 @@ namespace SyncJobRunner
 					}
 
 					// Loop de loop through folders
-					IEnumerable<string> directoryList =
-						Directory.EnumerateDirectories(rPath);
+					IEnumerable<string> directoryList = Directory.Exists(rPath) ?
+						Directory.EnumerateDirectories(rPath) : new string[0];
 					foreach(string d in directoryList)
 					{
 						exitStatus = processFolder(d, isRoaming);
@@ -163,9 +163,10 @@ namespace SyncJobRunner
 
 				// Each macro token is stripped from the line and selects the executable. If both
 				// appear, the contacts one wins because it is applied second. If neither appears,
-				// FileName stays empty.
+				// FileName stays empty and the line is skipped.
 				commandLine = setFile(ref pi, commandLine, "{{sjca}}", SYNCJOB_CALENDAR);
 				commandLine = setFile(ref pi, commandLine, "{{sjco}}", SYNCJOB_CONTACTS);
+				if (pi.FileName.Length == 0) continue;
 
 				// Append roamingdatapath if Roamingdata is used. This is for client connections
 				// so they wont need to log in as a different user to write files locally.
@@ -195,6 +196,7 @@ namespace SyncJobRunner
 					CWriter.Write("Main","Exit code: {0} detected.",exitCode);
 				}
 			}
+			sourceReader.Close();
 			
 			return exitCode;
 		}

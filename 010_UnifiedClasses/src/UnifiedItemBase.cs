@@ -242,7 +242,7 @@ namespace UnifiedClasses
         }
         /// <summary>
         /// Department is not compared, so a change to it alone is never seen as a difference. Email
-        /// is compared without regard to case, but it throws if either side's email is null.
+        /// is compared without regard to case, and a null email counts as empty.
         /// </summary>
         public override bool Equals(UnifiedItemBase uib)
         {
@@ -265,7 +265,7 @@ namespace UnifiedClasses
                 _companyfax == uci.CompanyFax &&
                 _mobile == uci.Mobile &&
                 _birthday == uci.Birthday &&
-                _email.ToLower() == uci.Email.ToLower();
+                (_email ?? "").ToLower() == (uci.Email ?? "").ToLower();
 
         }
         /// <summary>

@@ -48,7 +48,7 @@ namespace ContactSyncUtil
                 {
                     CWriter.Write("Usernames, Groupwise server hostname, address book and Google contact group are non-optional settings.");
                     ShowExplanation();
-                    return 0;
+                    return 1;
                 }
 
                 CWriter.Write("Licensed to", "{0}", GetLicenseInfo(gw_username, appid));

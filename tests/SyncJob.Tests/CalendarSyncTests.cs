@@ -19,7 +19,7 @@ namespace SyncJob.Tests
             using (Sandbox sb = new Sandbox())
             {
                 string output;
-                Assert.True(sb.Run("SyncJobCalendar.exe", Args + sb.Config + " -gwp=secret", out output) == 0, output);
+                Assert.True(sb.Run("SyncJobCalendar.exe", Args + sb.Config + " -gwp=secret -v", out output) == 0, output);
                 Dictionary<string, UnifiedCalendarItem> google = ReadGoogle(sb);
                 Assert.Equal(new[] { "Dentist", "Gym", "Project review", "Team lunch" }, new SortedSet<string>(google.Keys));
                 Assert.True(ReadGroupWise(sb).ContainsKey("Gym"));
@@ -39,6 +39,11 @@ namespace SyncJob.Tests
                 Assert.Contains("Last sync date/time", output);
                 Assert.False(ReadGoogle(sb).ContainsKey("Project review"));
                 Assert.Equal("Sports hall", ReadGroupWise(sb)["Gym"].Location);
+
+                // Shorter content without the passwords replaces the file as a whole.
+                Assert.True(sb.Run("SyncJobCalendar.exe", Args + sb.Config + " -gwp=secret -sps=false", out output) == 0, output);
+                Assert.Equal(6, File.ReadAllLines(dat).Length);
+                Assert.Null(Program.ReadConfigurationFile(dat)[2]);
             }
         }
 
@@ -48,7 +53,7 @@ namespace SyncJob.Tests
             using (Sandbox sb = new Sandbox())
             {
                 string output;
-                Assert.Equal(0, sb.Run("SyncJobCalendar.exe", "-gwu=jdoe -gdu=jdoe@example.com -gdc=Work", out output));
+                Assert.Equal(1, sb.Run("SyncJobCalendar.exe", "-gwu=jdoe -gdu=jdoe@example.com -gdc=Work", out output));
                 Assert.Contains("Usernames, Groupwise server hostname and Google Calendar name are non-optional settings.", output);
                 Assert.Contains("Usage: syncjobcalendar.exe", output);
 

@@ -13,8 +13,14 @@ namespace SyncJob.Tests
         {
             using (Sandbox sb = new Sandbox())
             {
+                // Attendees as the server sends them to one who is not the organizer: no organizer flag.
+                sb.Edit("google/jdoe@example.com.json", "\"Transparency\": \"opaque\",",
+                    "\"Transparency\": \"opaque\", \"Attendees\": [ { \"Email\": \"ann@example.com\", \"ResponseStatus\": \"accepted\" }, { \"Email\": \"bob@example.com\" } ],");
                 GoogleCalendarHandler google = sb.Google();
                 Assert.Equal(new[] { "Gym" }, GroupWiseTests.Titles(google.GetItems("Work", Sandbox.Today, Sandbox.Today.AddDays(7), true, false)));
+                List<UnifiedAttendee> attendees = ((UnifiedCalendarItem)google.GetItems("Work", Sandbox.Today, Sandbox.Today.AddDays(7), true, false)[0]).Attendees;
+                Assert.Equal(2, attendees.Count);
+                Assert.DoesNotContain(attendees, a => a.IsOrganizer);
                 Assert.Empty(google.GetItems("Work", Sandbox.Today.AddDays(3), Sandbox.Today.AddDays(7), true, false));
                 Assert.Equal(new[] { "jdoe@example.com", "Work" }, google.GetItemCatalog());
             }
@@ -49,7 +55,15 @@ namespace SyncJob.Tests
         {
             using (Sandbox sb = new Sandbox())
             {
+                // A number and an address with a custom label carry no relation.
+                sb.Edit("google/jdoe@example.com.json", "\"Phonenumbers\": [", "\"Phonenumbers\": [ { \"Value\": \"+1 555 0199\", \"Label\": \"Boat\" },");
+                sb.Edit("google/jdoe@example.com.json", "\"PostalAddresses\": []", "\"PostalAddresses\": [ { \"Street\": \"Pier 1\", \"Label\": \"Boat\" } ]");
                 Assert.Equal(new[] { "Carl" }, GroupWiseTests.FirstNames(sb.GoogleContacts().GetItems("Friends")));
+                Assert.Equal("+1 555 0142", GroupWiseTests.Find(sb.GoogleContacts().GetItems("Friends"), "Carl").Mobile);
+
+                // An authenticating proxy's credentials are applied for contacts as well.
+                new GoogleDataConnector("proxyuser", "proxypass").ConnectContacts("jdoe@example.com", "secret");
+                Assert.Equal("proxyuser", (System.Net.WebRequest.DefaultWebProxy.Credentials as System.Net.NetworkCredential)?.UserName);
 
                 sb.GoogleContacts().ProcessChanges("Friends", Sandbox.Change(Sandbox.Contact("Dora", "Green", "0633", "gw1"), Sandbox.Contact("Dora", "Green", "0633", "")), false, false, false, false, false);
                 UnifiedContactItem dora = GroupWiseTests.Find(sb.GoogleContacts().GetItems("Friends"), "Dora");

@@ -32,6 +32,15 @@ namespace SyncJob.Tests
 
         public string Config { get { return Dir + "/config"; } }
 
+        /// <summary>Changes a stand-in's stored file (e.g. "groupwise/jdoe.json") before it is read.</summary>
+        public void Edit(string file, string text, string replacement)
+        {
+            string path = Path.Combine(Dir, file);
+            string content = File.ReadAllText(path);
+            Assert.Contains(text, content);
+            File.WriteAllText(path, content.Replace(text, replacement));
+        }
+
         /// <summary>Runs a program of bin/ under Mono, as a user does, in the sandbox folder.</summary>
         public int Run(string exe, string args, out string output)
         {

@@ -56,6 +56,7 @@ namespace GroupWiseApi
             CWriter.Write(origin, "Retrieving Contact Data ({0})", addressbookname);
  	
             GroupwareTypeLibrary.AddressBook4 ab = GetAddressBook(addressbookname);
+            if (ab == null) throw new Exception("Address book " + addressbookname + " not found.");
             List<UnifiedItemBase> items = new List<UnifiedItemBase>();
 
             // Only person entries are kept. The Hashtable is keyed by the entry object, so the
@@ -177,7 +178,10 @@ namespace GroupWiseApi
             {
                 if (ab.ObjType == GroupwareTypeLibrary.AddressTypeConstants.egwUser)
                 {
-                    if (GetStrItem(ab.Fields, "PABGuid") == key)
+                    // The key is read as CreateUCI reads it: "PABGuid", else "GUID".
+                    string abkey = GetStrItem(ab.Fields, "PABGuid");
+                    if (abkey.Length == 0) abkey = GetStrItem(ab.Fields, "GUID");
+                    if (abkey == key)
                     {
                         abe = ab;
                         break;
@@ -218,6 +222,8 @@ namespace GroupWiseApi
             this.UpdateField(abe, "Department", uci.Department);
             this.UpdateField(abe, "Title", uci.JobTitle);
             this.UpdateField(abe, "Cellular Phone Number", uci.Mobile);
+            // CreateUCI prefers a filled "Mobile" field, so it gets the number as well.
+            if (GetStrItem(abe.Fields, "Mobile").Length > 0) this.UpdateField(abe, "Mobile", uci.Mobile);
             this.UpdateField(abe, "Home Phone Number", uci.HomePhone);
             this.UpdateField(abe, "Home Fax Number", uci.HomeFax);
             this.UpdateField(abe, "Home Address", uci.HomeStreet);
@@ -226,6 +232,7 @@ namespace GroupWiseApi
             this.UpdateField(abe, "Home Country", uci.HomeCountry);
             this.UpdateField(abe, "Office Phone Number", uci.CompanyPhone);
             this.UpdateField(abe, "Office Fax Number", uci.CompanyFax);
+            if (GetStrItem(abe.Fields, "Fax Number").Length > 0) this.UpdateField(abe, "Fax Number", uci.CompanyFax);
             this.UpdateField(abe, "ZIP Code", uci.CompanyZip);
             this.UpdateField(abe, "City", uci.CompanyCity);
             this.UpdateField(abe, "Country", uci.CompanyCountry);
@@ -382,8 +389,7 @@ namespace GroupWiseApi
                 AssignField(fd, "Address", ref s_workstreet);
                 AssignField(fd, "Birthday", ref s_BirthDay);
 
-                // "PABGuid" is preferred and "GUID" is the fallback. FindContactItem looks only at
-                // "PABGuid", so a key taken from "GUID" will not be found on update or delete.
+                // "PABGuid" is preferred and "GUID" is the fallback, as in FindContactItem.
                 AssignField(fd, "PABGuid", ref s_key);
                 if (s_key.Length == 0)
                 {
@@ -410,7 +416,7 @@ namespace GroupWiseApi
             // dates must look like "03/07/2015 02:05:09 PM", with a 12-hour clock and an AM/PM
             // marker.
             return new UnifiedContactItem(firstname, ifnull(lastname), s_company, s_department, s_title, 
-                abe.EMailAddress, s_mobile, s_homephone, s_homefax, s_homestreet, s_homezip, s_homecity, s_homecountry, 
+                ifnull(abe.EMailAddress), s_mobile, s_homephone, s_homefax, s_homestreet, s_homezip, s_homecity, s_homecountry, 
                 s_workphone, s_workfax, s_workstreet, s_workzip, s_workcity, s_workcountry, 
                 birthday, s_key, DateTime.ParseExact(GetStrItem(abe.Fields, "CreateDate"), "MM/dd/yyyy hh:mm:ss tt", ci), 
                 DateTime.ParseExact(GetStrItem(abe.Fields, "LastModificationDate"), "MM/dd/yyyy hh:mm:ss tt", ci));
