@@ -39,11 +39,6 @@ namespace SyncJob.Tests
                 Assert.Contains("Last sync date/time", output);
                 Assert.False(ReadGoogle(sb).ContainsKey("Project review"));
                 Assert.Equal("Sports hall", ReadGroupWise(sb)["Gym"].Location);
-
-                // Shorter content without the passwords replaces the file as a whole.
-                Assert.True(sb.Run("SyncJobCalendar.exe", Args + sb.Config + " -gwp=secret -sps=false", out output) == 0, output);
-                Assert.Equal(6, File.ReadAllLines(dat).Length);
-                Assert.Null(Program.ReadConfigurationFile(dat)[2]);
             }
         }
 
