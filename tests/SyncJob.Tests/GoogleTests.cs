@@ -17,8 +17,9 @@ namespace SyncJob.Tests
                 sb.Edit("google/jdoe@example.com.json", "\"Transparency\": \"opaque\",",
                     "\"Transparency\": \"opaque\", \"Attendees\": [ { \"Email\": \"ann@example.com\", \"ResponseStatus\": \"accepted\" }, { \"Email\": \"bob@example.com\" } ],");
                 GoogleCalendarHandler google = sb.Google();
-                Assert.Equal(new[] { "Gym" }, GroupWiseTests.Titles(google.GetItems("Work", Sandbox.Today, Sandbox.Today.AddDays(7), true, false)));
-                List<UnifiedAttendee> attendees = ((UnifiedCalendarItem)google.GetItems("Work", Sandbox.Today, Sandbox.Today.AddDays(7), true, false)[0]).Attendees;
+                List<UnifiedItemBase> items = google.GetItems("Work", Sandbox.Today, Sandbox.Today.AddDays(7), true, false);
+                Assert.Equal(new[] { "Gym" }, GroupWiseTests.Titles(items));
+                List<UnifiedAttendee> attendees = ((UnifiedCalendarItem)items[0]).Attendees;
                 Assert.Equal(2, attendees.Count);
                 Assert.DoesNotContain(attendees, a => a.IsOrganizer);
                 Assert.Empty(google.GetItems("Work", Sandbox.Today.AddDays(3), Sandbox.Today.AddDays(7), true, false));
