@@ -462,9 +462,9 @@ namespace GoogleDataApi
     /// The explicit interface member forwards to the base implementation, which in turn calls the
     /// create, update and delete methods here.
     /// </summary>
-    Changelist IUnifiedDataHandler.ProcessChanges(string bookName, List<UnifiedItemBase> list, bool includeparticipants, bool isprimary, bool isshared, bool isdelegated, bool islicensed)
+    Changelist IUnifiedDataHandler.ProcessChanges(string bookName, List<UnifiedItemBase> list, bool ismaster, bool force, bool includeparticipants, bool islicensed, bool isdryrun)
     {
-      return base.ProcessChanges(bookName, list, includeparticipants, isprimary, isshared, isdelegated, islicensed);
+      return base.ProcessChanges(bookName, list, ismaster, force, includeparticipants, islicensed, isdryrun);
     }
   }
 }

@@ -52,8 +52,7 @@ namespace GroupWiseApi
 
         public List<UnifiedItemBase> GetItems(String addressbookname, DateTime from, DateTime to, bool merge, bool includepending)
         {
-            const string origin = originprefix;
-            CWriter.Write(origin, "Retrieving Contact Data ({0})", addressbookname);
+            CWriter.Write(originprefix, "Retrieving Contact Data ({0})", addressbookname);
  	
             GroupwareTypeLibrary.AddressBook4 ab = GetAddressBook(addressbookname);
             if (ab == null) throw new Exception("Address book " + addressbookname + " not found.");
@@ -62,9 +61,8 @@ namespace GroupWiseApi
             // Only person entries are kept. The Hashtable is keyed by the entry object, so the
             // returned list does not follow the address book's order.
             Hashtable people = new Hashtable();
-            CWriter.Write(origin, "Number of contacts: {0}", ab.AddressBookEntries.Count);
+            CWriter.Write(originprefix, "Number of contacts: {0}", ab.AddressBookEntries.Count);
 
-            int counter = 0;
             foreach (GroupwareTypeLibrary.AddressBookEntry abe in ab.AddressBookEntries)
             {
                 if (abe.ObjType == GroupwareTypeLibrary.AddressTypeConstants.egwUser)
@@ -77,7 +75,6 @@ namespace GroupWiseApi
                     }
 
                     people.Add(abe, pairs);
-                    counter++;
                 }
             }
 
@@ -159,8 +156,7 @@ namespace GroupWiseApi
             {
                 GroupwareTypeLibrary.AddressBookEntry abe = FindContactItem(addressbookName, uci.Key);
 
-                const string origin = originprefix;
-                CWriter.Write(origin, "Deleting instance {0}", uci.ToString());
+                CWriter.Write(originprefix, "Deleting instance {0}", uci.ToString());
                 abe.Delete();
             }
         }
@@ -196,8 +192,7 @@ namespace GroupWiseApi
         protected override void UpdateInstance(string bookName, UnifiedItemBase ucib )
         {
             UnifiedContactItem uci = (UnifiedContactItem)ucib;
-            const string origin = originprefix;
-            CWriter.Write(origin, "Updating instance " + uci.ToString());
+            CWriter.Write(originprefix, "Updating instance " + uci.ToString());
             
             GroupwareTypeLibrary.AddressBookEntry abe = FindContactItem(bookName, uci.Key);
             SetFields(ref abe, uci);
@@ -434,9 +429,9 @@ namespace GroupWiseApi
         /// The explicit interface member forwards every flag unchanged to the base implementation,
         /// which calls back into CreateInstance and UpdateInstance.
         /// </summary>
-        Information.Changelist IUnifiedDataHandler.ProcessChanges(string source, List<UnifiedItemBase> changes, bool createnew, bool updateexisting, bool creationrepair, bool includeparticipants, bool islicensed)
+        Information.Changelist IUnifiedDataHandler.ProcessChanges(string source, List<UnifiedItemBase> changes, bool ismaster, bool force, bool includeparticipants, bool islicensed, bool isdryrun)
         {
-            return base.ProcessChanges(source, changes, createnew, updateexisting, creationrepair, includeparticipants, islicensed);
+            return base.ProcessChanges(source, changes, ismaster, force, includeparticipants, islicensed, isdryrun);
         }
 
 

@@ -32,7 +32,7 @@ namespace UnifiedClasses
                 // A master item with no key is created on this side, unless force is set. The
                 // check reads Match.Key next, so every item that reaches this point must have a
                 // Match with a non-null Key, or it throws.
-                if (uix.Key.Length == 0 && ismaster != false && !force)
+                if (uix.Key.Length == 0 && ismaster && !force)
                 {
                     if (!isdryrun)
                         CreateInstance(bookName, uix, includeparticipants, islicensed);

@@ -465,9 +465,9 @@ namespace UnifiedClasses
         /// <summary>
         /// The parameter is stored as the email address.
         /// </summary>
-        public void ChangeEmail(string name)
+        public void ChangeEmail(string email)
         {
-            _email = name;
+            _email = email;
         }
         public string Name
         {
