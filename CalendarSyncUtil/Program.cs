@@ -208,10 +208,10 @@ namespace CalendarSyncUtil
                 // dat file name
                 filename = applicationPath + "\\" + CreateFileName(gw_username, gw_calendar, gd_username, gd_calendar);
 
-                string[] passwords = ReadConfigurationFile(filename);
+                string[] lastSettings = ReadConfigurationFile(filename);
 
-                if (gw_password.Length == 0 && passwords[2] != null) gw_password = passwords[2];
-                if (proxy_password.Length == 0 && passwords[8] != null) proxy_password = passwords[8];
+                if (gw_password.Length == 0 && lastSettings[2] != null) gw_password = lastSettings[2];
+                if (proxy_password.Length == 0 && lastSettings[8] != null) proxy_password = lastSettings[8];
 
 
                 if (trustedname.Trim().Length > 0)
@@ -227,14 +227,14 @@ namespace CalendarSyncUtil
                 {
                     try
                     {
-                        LASTSYNC = DateTime.Parse(passwords[0]);
+                        LASTSYNC = DateTime.Parse(lastSettings[0]);
                         LASTSCOPEEND = LASTSYNC.Date + new TimeSpan(past_days, 0, 0, 0);
-                        if (passwords[1] != null)
-                            LASTSCOPEEND = DateTime.Parse(passwords[1]);
+                        if (lastSettings[1] != null)
+                            LASTSCOPEEND = DateTime.Parse(lastSettings[1]);
 
 
-                        if (passwords[4] != null)
-                            LASTSCOPESTART = DateTime.Parse(passwords[4]);
+                        if (lastSettings[4] != null)
+                            LASTSCOPESTART = DateTime.Parse(lastSettings[4]);
 
                         CWriter.Write("Last sync date/time: " + LASTSYNC.ToString());
 
@@ -249,8 +249,8 @@ namespace CalendarSyncUtil
                     {
                         CWriter.Write("Could not parse last sync data, assuming first sync.");
                     }
-                    if (passwords[2] != null && gw_password.Length == 0)
-                        gw_password = passwords[2];
+                    if (lastSettings[2] != null && gw_password.Length == 0)
+                        gw_password = lastSettings[2];
 
 
                     SynchronizationSettings ss = new SynchronizationSettings();
@@ -345,14 +345,12 @@ namespace CalendarSyncUtil
 
         private static List<UnifiedItemBase> GetGoogleCalendar(GoogleCalendarHandler gdclient, string calendar, DateTime syncstart, DateTime syncend)
         {
-            List<UnifiedItemBase> result = gdclient.GetItems(calendar, syncstart, syncend, true, false);
-            return result;
+            return gdclient.GetItems(calendar, syncstart, syncend, true, false);
         }
 
         private static List<UnifiedItemBase> GetGroupwiseCalendar(GroupwiseCalendarHandler acc, string calendar, DateTime syncstart, DateTime syncend, bool merge, bool includeinvites)
         {
-            List<UnifiedItemBase> result = acc.GetItems(calendar, syncstart, syncend, merge, includeinvites);
-            return result;
+            return acc.GetItems(calendar, syncstart, syncend, merge, includeinvites);
         }
 
         
@@ -528,8 +526,7 @@ namespace CalendarSyncUtil
 
         public static string CreateFileName(string gwUsername, string gwCalendar, string gdUsername, string gdCalendar)
         {
-            string result = "calendar_" + gwUsername + "_" + gwCalendar.Replace(" ", "_").Replace(":", "").Replace("\\", "").Replace("/", "") + "_" + gdUsername + "_" + gdCalendar.Replace(" ", "_").Replace(":", "").Replace("\\", "").Replace("/", "") + ".dat";
-            return result;
+            return "calendar_" + gwUsername + "_" + gwCalendar.Replace(" ", "_").Replace(":", "").Replace("\\", "").Replace("/", "") + "_" + gdUsername + "_" + gdCalendar.Replace(" ", "_").Replace(":", "").Replace("\\", "").Replace("/", "") + ".dat";
         }
 
         protected static void ShowExplanation()

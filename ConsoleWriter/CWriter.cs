@@ -24,7 +24,6 @@ namespace ConsoleWriter
     {
       StreamWriter outputStream = openLogFile();
 
-      DateTime timeOut = DateTime.Now;
       // Braces are doubled because the whole line is then used as a format string; an unescaped
       // brace in the message would make WriteLine throw FormatException.
       message = message.Replace("{", "{{").Replace("}", "}}");
@@ -48,7 +47,7 @@ namespace ConsoleWriter
     {
       string logFileName = ApplicationPath() + "\\sync.log";
       string backupFileName = ApplicationPath() + "\\sync.000";
-      long maxLogSize = (long)(32 * 1024 * 1024);
+      long maxLogSize = 32 * 1024 * 1024;
 
       if (File.Exists(logFileName) == true)
       {

@@ -14,17 +14,17 @@ namespace Synchronizer
         {
             UnifiedCalendarItem ucim = (UnifiedCalendarItem)uibm;
             UnifiedCalendarItem ucis = (UnifiedCalendarItem)uibs;
-            bool y = false;
+            bool isMatch = false;
 
             if (ucim .StartDate == ucis.StartDate && ucim.EndDate == ucis.EndDate && UnifiedItemBase.Normalized(ucim.Title) == UnifiedItemBase.Normalized(ucis.Title))
             {
-                y = true;
+                isMatch = true;
             }
             else
                 if (UnifiedItemBase.Normalized(ucim.Title) == UnifiedItemBase.Normalized(ucis.Title) && ucim.StartDate.Date == ucis.StartDate.Date)
-                    y = true;
+                    isMatch = true;
 
-            return y;
+            return isMatch;
         }
 
 

@@ -28,21 +28,21 @@ namespace Synchronizer
         {
             UnifiedContactItem ucim = (UnifiedContactItem)uibm;
             UnifiedContactItem ucis = (UnifiedContactItem)uibs;
-            bool y = false;
+            bool isMatch = false;
 
            if (ucim.FirstName == ucis.FirstName && ucim.LastName == ucis.LastName) {
-                y = true;
+                isMatch = true;
            }
            else
             if (ucim.Email == ucis.Email && ucim.Email.Length > 5) {
-                y = true;
+                isMatch = true;
            }
            else
             if (ucim.Mobile == ucis.Mobile && ucim.Mobile.Length >= 3) {
-                y = true;
+                isMatch = true;
            }
 
-            return y;
+            return isMatch;
         }
 
         protected override bool SpecializedDeleteExclusion(UnifiedItemBase uci, bool ismaster, DateTime lastsync, DateTime laststart, DateTime lasthorizon)

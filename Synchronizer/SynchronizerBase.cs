@@ -94,10 +94,8 @@ namespace Synchronizer
             // First item in Changelog is the item that changed on the slave side, the match is the item on the master side.
 
             // include deletes only
-            List<UnifiedItemBase> ztlm = DeleteCreateItemsSinceLastSync(_master, true, lastsync, laststart, lasthorizon);
-            _masterDeletes = ztlm; // the master deletes
-            List<UnifiedItemBase> ztls = DeleteCreateItemsSinceLastSync(_slave, false, lastsync, laststart, lasthorizon);
-            _slaveDeletes = ztls; // the slave deletes
+            _masterDeletes = DeleteCreateItemsSinceLastSync(_master, true, lastsync, laststart, lasthorizon); // the master deletes
+            _slaveDeletes = DeleteCreateItemsSinceLastSync(_slave, false, lastsync, laststart, lasthorizon); // the slave deletes
 
         }
 
@@ -112,7 +110,7 @@ namespace Synchronizer
         /// <param name="theChanged"></param>
         private List<UnifiedItemBase> SyncMatchedButChangedItems(List<UnifiedItemBase> theChanged)
         {
-            List<UnifiedItemBase> ztl = new List<UnifiedItemBase>();
+            List<UnifiedItemBase> result = new List<UnifiedItemBase>();
 
             foreach (UnifiedItemBase ucim in theChanged)
             {
@@ -125,7 +123,7 @@ namespace Synchronizer
                     x.Match = ucim.Match;
                     x.LastModified = ucim.LastModified;
                     x.SetCreated(ucim.Created);
-                    ztl.Add(x);
+                    result.Add(x);
                 }
                 else
                 {
@@ -139,10 +137,10 @@ namespace Synchronizer
                     // adjust for new slave
                     ucim.Match.LastModified = theModified;  // we update our last modified date
                     ucim.Match.SetCreated(theCreated);
-                    ztl.Add(ucim);
+                    result.Add(ucim);
                 }
             }
-            return ztl;
+            return result;
         }
 
         /// <summary>
@@ -152,7 +150,7 @@ namespace Synchronizer
         /// <param name="theDeletes"></param>
         private List<UnifiedItemBase> DeleteCreateItemsSinceLastSync(List<UnifiedItemBase> theDeletes, bool ismaster, DateTime lastsync, DateTime laststart, DateTime lasthorizon)
         {
-            List<UnifiedItemBase> ztl = new List<UnifiedItemBase>();
+            List<UnifiedItemBase> result = new List<UnifiedItemBase>();
 
             // need to account for some time difference on server
             TimeSpan epsilon = new TimeSpan(0, 0, 0);
@@ -194,11 +192,11 @@ namespace Synchronizer
                 {
                     if (_isDebug)
                         CWriter.Write("SyncBase", "\\Decided to DELETE", uci.LastModified);
-                    ztl.Add(uci);
+                    result.Add(uci);
                 }
             }
 
-            return ztl;
+            return result;
         }
 
         #endregion
