@@ -87,7 +87,7 @@ namespace GoogleDataApi
                             // Drops only an organizer entry whose reply status was null, which
                             // convertStatus maps to -2; every other attendee is kept.
                             if ((!thea.IsOrganizer) ||
-                                (thea.Status != -2))
+                                (thea.Status != UnifiedCalendarItem.STATUS_NULL))
                             {
                                 veAttendees.Add(thea);
                             }
@@ -103,24 +103,24 @@ namespace GoogleDataApi
                     // overwrites this one, e.g. item 3 of 12 prints "25%".
                     if (System.Console.In != System.IO.StreamReader.Null && !System.Console.IsOutputRedirected)
                     {
-                        System.Console.Write("{0:0}%", (i / (Decimal)feed.Items.Count) * 100);
+                        System.Console.Write("{0:0}%", (i / feed.Items.Count) * 100);
                         System.Console.CursorLeft = 0;
                     }
-                    int ra = 0;
+                    int reminder = 0;
                     if( ev.Reminders != null && ev.Reminders.Overrides != null )
                     {
                         // Only the first override reminder is carried over; zero means no
                         // reminder.
-                        ra = ev.Reminders.Overrides[0].Minutes.Value;
+                        reminder = ev.Reminders.Overrides[0].Minutes.Value;
                     }
-                    result.Add((UnifiedItemBase)new UnifiedCalendarItem(ev.Start.DateTime == null ? DateTime.Parse(ev.Start.Date) : ev.Start.DateTime.Value,
+                    result.Add(new UnifiedCalendarItem(ev.Start.DateTime == null ? DateTime.Parse(ev.Start.Date) : ev.Start.DateTime.Value,
                         ev.End.DateTime == null ? DateTime.Parse(ev.End.Date) : ev.End.DateTime.Value,
                         ev.End.DateTime == null,
                         ev.Location,
                         ev.Summary,
                         ev.Description,
                         ev.Creator.DisplayName,
-                        ra,
+                        reminder,
                         ev.Transparency == "transparent",
                         ev.Visibility == "private",
                         basestat,
@@ -191,10 +191,9 @@ namespace GoogleDataApi
         /// Fetches one event by calendar id and event id; the null check raises a clear error
         /// instead of letting a null event flow into the update.
         /// </summary>
-        private Event FindCalendarItem(String calendarName, String key)
+        private Event FindCalendarItem(String calendarId, String key)
         {
-            EventsResource.GetRequest request = this._calendars.Events.Get(calendarName,key);
-            Event item = request.Execute();
+            Event item = this._calendars.Events.Get(calendarId,key).Execute();
 
             if (item == null)
             {
@@ -498,15 +497,15 @@ namespace GoogleDataApi
         /// </summary>
         private int getStatusForUser(Event ee, String email)
         {
-            int result = 1;
+            int result = UnifiedCalendarItem.STATUS_ACCEPTED;
 
             if (ee.Attendees != null)
             {
-                foreach (EventAttendee eawa in ee.Attendees)
+                foreach (EventAttendee attendee in ee.Attendees)
                 {
-                    if (eawa.Email == email)
+                    if (attendee.Email == email)
                     {
-                        result = this.convertStatus(eawa.ResponseStatus);
+                        result = this.convertStatus(attendee.ResponseStatus);
                         break;
                     }
                 }
@@ -518,11 +517,11 @@ namespace GoogleDataApi
         {
             if (ee.Attendees != null)
             {
-               foreach (EventAttendee eawa in ee.Attendees)
+               foreach (EventAttendee attendee in ee.Attendees)
                 {
-                    if (eawa.Email == email)
+                    if (attendee.Email == email)
                     {
-                        eawa.ResponseStatus = this.convertStatus(uStatus);
+                        attendee.ResponseStatus = this.convertStatus(uStatus);
                         break;
                     }
                 }
@@ -533,7 +532,7 @@ namespace GoogleDataApi
         /// A null status marks the attendee optional; an address without "@" is swapped for a
         /// placeholder.
         /// </summary>
-        private EventAttendee createPerson(String name, String email, Boolean reltype, String status)
+        private EventAttendee createPerson(String name, String email, Boolean isOrganizer, String status)
         {
             EventAttendee result = new EventAttendee();
             
@@ -562,11 +561,11 @@ namespace GoogleDataApi
         private String convertStatus(int unifiedStatus)
         {
             String result = "accepted";
-            if (unifiedStatus == 0)
+            if (unifiedStatus == UnifiedCalendarItem.STATUS_PENDING)
                 result = "needsAction";
-            else if (unifiedStatus == -1)
+            else if (unifiedStatus == UnifiedCalendarItem.STATUS_DECLINED)
                 result = "declined";
-            else if (unifiedStatus == 2)
+            else if (unifiedStatus == UnifiedCalendarItem.STATUS_TENTATIVE)
                 result = "tentative";
             return result;
         }
@@ -577,16 +576,16 @@ namespace GoogleDataApi
         /// </summary>
         private int convertStatus(String googleStatus)
         {
-            int result = -2;
+            int result = UnifiedCalendarItem.STATUS_NULL;
             if (googleStatus != null)
             {
                 switch (googleStatus)
                 {
-                    case "needsAction": result = 0; break;
-                    case "declined": result = -1; break;
-                    case "tentative": result = 2; break;
-                    case "accepted": result = 1; break;
-                    default: result = 0; break;
+                    case "needsAction": result = UnifiedCalendarItem.STATUS_PENDING; break;
+                    case "declined": result = UnifiedCalendarItem.STATUS_DECLINED; break;
+                    case "tentative": result = UnifiedCalendarItem.STATUS_TENTATIVE; break;
+                    case "accepted": result = UnifiedCalendarItem.STATUS_ACCEPTED; break;
+                    default: result = UnifiedCalendarItem.STATUS_PENDING; break;
                 }
             }
             return result;

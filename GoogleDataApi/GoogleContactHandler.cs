@@ -113,21 +113,21 @@ namespace GoogleDataApi
     {
       // The default holds empty strings, so callers can read its parts without null checks when no
       // address of this relation exists.
-      var homestuff = new StructuredPostalAddress();
-      homestuff.Street = "";
-      homestuff.Postcode = "";
-      homestuff.City = "";
-      homestuff.Country = "";
+      var address = new StructuredPostalAddress();
+      address.Street = "";
+      address.Postcode = "";
+      address.City = "";
+      address.Country = "";
       foreach(var ad in addresses) {
         // Relations are matched by suffix, so "#home" matches any relation ending in that text.
         // The first match wins; an address with a custom label has no relation.
         if (ad.Rel != null && ad.Rel.EndsWith(relation))
         {
-          homestuff = ad;
+          address = ad;
           break;
         }
       }
-      return homestuff;
+      return address;
     }
 
     private string GetNumber(ExtensionCollection<PhoneNumber> pns, string relation)
@@ -162,9 +162,7 @@ namespace GoogleDataApi
     private Contact FindContactItem(string bookName, string key)
     {
       // The key must be an absolute URI; this throws otherwise.
-      var entry = _contacts.Retrieve<Contact>(new Uri(key));
-
-      return entry;
+      return _contacts.Retrieve<Contact>(new Uri(key));
     }
 
     protected override void CreateInstance(string bookName, UnifiedItemBase ucib, bool includeparticipants, bool islicensed)
@@ -200,7 +198,7 @@ namespace GoogleDataApi
       {
         var email = new EMail(uci.Email);
         email.Primary = true;
-        email.Rel = "http://schemas.google.com/g/2005#work";
+        email.Rel = ContactsRelationships.IsWork;
         newContact.Emails.Add(email);
       }
       if (uci.Mobile.Trim().Length > 0)
@@ -301,7 +299,7 @@ namespace GoogleDataApi
       var exists = false;
       if (uci.Email.Trim().Length > 0)
       {
-        var nonPrimary = false;
+        var primarySeen = false;
         foreach (EMail email in entry.Emails)
         {
           if (email.Rel == ContactsRelationships.IsWork)
@@ -312,13 +310,13 @@ namespace GoogleDataApi
           }
           // Records whether any e-mail seen before a work address is primary, so a newly added
           // address does not become a second primary.
-          nonPrimary = email.Primary ? true : nonPrimary;
+          primarySeen = email.Primary ? true : primarySeen;
         }
         if (!exists)
         {
           EMail newMail = new EMail(uci.Email);
           // The new work address is primary only when no primary address was seen during the scan.
-          newMail.Primary = nonPrimary ? false : true;
+          newMail.Primary = primarySeen ? false : true;
           newMail.Rel = ContactsRelationships.IsWork;
           entry.Emails.Add(newMail);
         }
@@ -389,14 +387,14 @@ namespace GoogleDataApi
         tel.Rel = ContactsRelationships.IsWorkFax;
         entry.Phonenumbers.Add(tel);
       }
-      var existing2 = new bool[2];
+      var existingAddress = new bool[2];
       // Addresses are matched by full relation; every home or work address found is overwritten,
       // including with empty fields.
       foreach (StructuredPostalAddress pa in entry.PostalAddresses)
       {
         if (pa.Rel == ContactsRelationships.IsHome)
         {
-          existing2[0] = true;
+          existingAddress[0] = true;
           pa.Street = uci.HomeStreet;
           pa.Postcode = uci.HomeZip;
           pa.City = uci.HomeCity;
@@ -404,14 +402,14 @@ namespace GoogleDataApi
         }
         if (pa.Rel == ContactsRelationships.IsWork)
         {
-          existing2[1] = true;
+          existingAddress[1] = true;
           pa.Street = uci.CompanyStreet;
           pa.Postcode = uci.CompanyZip;
           pa.City = uci.CompanyCity;
           pa.Country = uci.CompanyCountry;
         }
       }
-      if (!existing2[0])
+      if (!existingAddress[0])
       {
         // A missing address is added only if some part has a value; unlike phone numbers these
         // parts are not trimmed, so a whitespace-only part counts as a value.
@@ -426,7 +424,7 @@ namespace GoogleDataApi
           entry.PostalAddresses.Add(homePostalAddress);
         }
       }
-      if (!existing2[1])
+      if (!existingAddress[1])
       {
         if (uci.CompanyStreet.Length > 0 || uci.CompanyZip.Length > 0 || uci.CompanyCity.Length > 0 || uci.CompanyCountry.Length > 0)
         {
@@ -454,8 +452,7 @@ namespace GoogleDataApi
     /// </summary>
     public List<string> GetItemCatalog()
     {
-      var catalog = new List<string>();
-      return catalog;
+      return new List<string>();
     }
 
     /// <summary>

@@ -60,10 +60,9 @@ namespace GoogleDataApi
             store).Result;
 
             ConsoleWriter.CWriter.Write(originprefix,"Connecting to account: " + username);
-            String aps = "SyncJobCalendar";
             var initializer = new BaseClientService.Initializer();
             initializer.HttpClientInitializer = credential;
-            initializer.ApplicationName = aps;
+            initializer.ApplicationName = "SyncJobCalendar";
 
             this._calendars = new CalendarService(initializer);
             
@@ -77,9 +76,8 @@ namespace GoogleDataApi
         {
             setProxy();
             ConsoleWriter.CWriter.Write(originprefix, "Connecting to account: " + username);
-            String aps = "SyncJobContacts";
 
-            RequestSettings settings = new RequestSettings(aps, username, password);
+            RequestSettings settings = new RequestSettings("SyncJobContacts", username, password);
             this._contacts = new ContactsRequest(settings);
             return new GoogleContactHandler(this._contacts);
         }
