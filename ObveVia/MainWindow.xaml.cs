@@ -172,8 +172,8 @@ namespace ObveVia
             try
             {
                 Mouse.SetCursor(System.Windows.Input.Cursors.Wait);
-                GoogleDataConnector GWC = new GoogleDataConnector(generalSettings.ProxyUsername, generalSettings.ProxyPassword);
-                GoogleCalendarHandler GCH = GWC.ConnectCalendar(tbGdLogin.Text.Trim(),
+                GoogleDataConnector GDC = new GoogleDataConnector(generalSettings.ProxyUsername, generalSettings.ProxyPassword);
+                GoogleCalendarHandler GCH = GDC.ConnectCalendar(tbGdLogin.Text.Trim(),
                     generalSettings.RoamingEnabled ? generalSettings.RoamingPath + "\\" + generalSettings.GwUsername
                     : (ApplicationPath() + "\\Config\\"));
                 string curItem = (lbGoogle.SelectedItem != null) ? lbGoogle.SelectedValue.ToString() : "";
@@ -458,7 +458,7 @@ namespace ObveVia
                 gs = new GeneralSettings(
                     tbGwLogin.Text, pbGwPassword.Password,
                     (gwAutoDetect ? "" : tbGwServer.Text),
-                    (int)GW_DEFAULT_PORT,
+                    GW_DEFAULT_PORT,
                     tbGdLogin.Text, "",
                     GwCalendars, GdCalendars,
                     generalSettings.ScheduleEnabled,
@@ -626,9 +626,9 @@ namespace ObveVia
         {
             if (lbStepList.SelectedIndex > -1)
             {
-                MessageBoxResult croak = MessageBox.Show("Link \"" + (string)lbStepList.SelectedItem + "\" will be permanently deleted\n\nAre you sure?",
+                MessageBoxResult answer = MessageBox.Show("Link \"" + (string)lbStepList.SelectedItem + "\" will be permanently deleted\n\nAre you sure?",
                     "Delete Link", MessageBoxButton.YesNo, MessageBoxImage.Exclamation);
-                if (croak == MessageBoxResult.Yes)
+                if (answer == MessageBoxResult.Yes)
                 {
                     ConfigurationSet.DeleteConfigurationSet((string)lbStepList.SelectedItem);
                     PopulateConfigurationList();
@@ -966,19 +966,16 @@ namespace ObveVia
             // The duration shows only the Minutes and Seconds parts, so runs of an hour or more
             // wrap around. For example, 1:02:05 shows as 02:05.
             string top_portion = "Link: \t\t{0}\nDuration:\t\t{1:00}:{2:00}\n";
-            string t1 = sr.Name;
-            int t2 = sr.Duration.Minutes;
-            int t3 = sr.Duration.Seconds;
-            string nametop = String.Format(top_portion, t1, t2, t3);
+            string nametop = String.Format(top_portion, sr.Name, sr.Duration.Minutes, sr.Duration.Seconds);
 
-            string t4 = String.Format("From:\t\t{0:yyyy-MM-dd}\n", sr.StartHorizon);
-            string t5 = String.Format("Until:\t\t{0:yyyy-MM-dd}\n\n", sr.EndHorizon);
+            string fromLine = String.Format("From:\t\t{0:yyyy-MM-dd}\n", sr.StartHorizon);
+            string untilLine = String.Format("Until:\t\t{0:yyyy-MM-dd}\n\n", sr.EndHorizon);
 
-            string mta_ad_fd = "\t\tInsert\tUpdate\tDelete\n";
-            string mta = String.Format("Groupwise:\t{0}\t{1}\t{2}\n", sr.Master.Insert, sr.Master.Update, sr.Master.Delete);
-            string ad = String.Format("Google Calendar:\t{0}\t{1}\t{2}\n", sr.Slave.Insert, sr.Slave.Update, sr.Slave.Delete);
+            string header = "\t\tInsert\tUpdate\tDelete\n";
+            string groupwiseLine = String.Format("Groupwise:\t{0}\t{1}\t{2}\n", sr.Master.Insert, sr.Master.Update, sr.Master.Delete);
+            string googleLine = String.Format("Google Calendar:\t{0}\t{1}\t{2}\n", sr.Slave.Insert, sr.Slave.Update, sr.Slave.Delete);
 
-            return nametop + t4 + t5 + mta_ad_fd + mta + ad;
+            return nametop + fromLine + untilLine + header + groupwiseLine + googleLine;
         }
 
         /// <summary>
@@ -1116,7 +1113,7 @@ namespace ObveVia
                     string filename = configpath + "\\" + gs.GwUsername + ".sjcl";
                     if (!System.IO.File.Exists(filename))
                     {
-                        CWriter.Write("UI", "Creating file: {0}", new object[] { filename });
+                        CWriter.Write("UI", "Creating file: {0}", filename);
                         System.IO.FileStream file = System.IO.File.Create(filename);
                         file.Close();
                     }

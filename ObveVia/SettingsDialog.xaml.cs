@@ -75,9 +75,7 @@ namespace ObveVia
 
                     TaskSchedulerWizard helper = new TaskSchedulerWizard(theTask, false);
                     helper.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Inherit;
-                    TaskSchedulerWizard.AvailableWizardPages availPages = default(TaskSchedulerWizard.AvailableWizardPages);
-                    availPages = (TaskSchedulerWizard.AvailableWizardPages)107;
-                    helper.AvailablePages = availPages;
+                    helper.AvailablePages = (TaskSchedulerWizard.AvailableWizardPages)107;
                     helper.ShowDialog();
                 }
                 catch (UnauthorizedAccessException e1)
